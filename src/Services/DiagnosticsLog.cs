@@ -32,6 +32,8 @@ public static class DiagnosticsLog
 		}
 	}
 
+	public static void Write( string message, Exception ex ) => Write( $"{message}; error={Describe( ex )}" );
+
 	public static string Describe( Exception ex )
 	{
 		var parts = new List<string>();

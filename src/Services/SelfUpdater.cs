@@ -26,6 +26,8 @@ public sealed class LauncherUpdateProgress
     public double Percent => TotalBytes <= 0 ? 0 : ReceivedBytes * 100.0 / TotalBytes;
 }
 
+public readonly record struct LauncherUpdateResult(bool Updated);
+
 public sealed class SelfUpdater : IDisposable
 {
     public const string UpdateBaseUrl = "https://cdn.patch-host.example/launcher/";
@@ -55,6 +57,9 @@ public sealed class SelfUpdater : IDisposable
         Architecture.Arm64 => "win-arm64",
         _ => throw new PlatformNotSupportedException($"Desteklenmeyen launcher mimarisi: {RuntimeInformation.ProcessArchitecture}"),
     };
+
+    /// <summary>Ilk denemeden sonra yeniden kurulum denemesine kadar beklenen sure.</summary>
+    public static TimeSpan FirstRevertCooldown { get; } = TimeSpan.FromSeconds(30);
 
     public static string DefaultManifestUrl =>
         "https://cdn.patch-host.example/launcher/manifest-" + CurrentArchitecture + ".json";
@@ -124,6 +129,18 @@ public sealed class SelfUpdater : IDisposable
         return manifest;
     }
 
+    /// <summary>Manifesti kontrol eder; yeni surum varsa indirip dogrular.</summary>
+    public async Task<LauncherUpdateResult> CheckAndApplyAsync(string manifestUrl, Action<LauncherUpdateProgress> onProgress)
+    {
+        var manifest = await CheckAsync(manifestUrl, CancellationToken.None);
+        if (manifest is null) return new LauncherUpdateResult(false);
+        await DownloadAsync(manifest, new ActionProgress(onProgress), CancellationToken.None);
+        return new LauncherUpdateResult(true);
+    }
+
+    public Task<LauncherUpdateResult> EnsureInstallAsync(string manifestUrl, Action<LauncherUpdateProgress> onProgress)
+        => CheckAndApplyAsync(manifestUrl, onProgress);
+
     public async Task<string> DownloadAsync(
         LauncherUpdateManifest manifest,
         IProgress<LauncherUpdateProgress>? progress,
@@ -176,6 +193,20 @@ public sealed class SelfUpdater : IDisposable
             throw;
         }
     }
+
+    public static void StartReplacementHelper(string launcherPath) => StartReplacement(launcherPath + ".update");
+
+    /// <summary>Onceki guncellemeden kalan dosyalari siler; hata firlatmaz.</summary>
+    public static Task SafeStartupCleanupAsync() => Task.Run(() =>
+    {
+        var current = Environment.ProcessPath;
+        if (current is null) return;
+        foreach (var leftover in new[] { current + ".update", current + ".update.ps1", current + ".old" })
+        {
+            try { File.Delete(leftover); }
+            catch (Exception ex) { DiagnosticsLog.Write("Self-update cleanup failed; path=" + leftover, ex); }
+        }
+    });
 
     public static void StartReplacement(string downloadedExe)
     {
@@ -233,4 +264,10 @@ exit 1
     }
 
     public void Dispose() => _http.Dispose();
+
+    // Ilerleme cagiran is parcaciginda bildirilir; MainWindow Dispatcher'a kendisi aktarir.
+    private sealed class ActionProgress(Action<LauncherUpdateProgress> report) : IProgress<LauncherUpdateProgress>
+    {
+        public void Report(LauncherUpdateProgress value) => report(value);
+    }
 }

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace IxbeTro;
+
+public partial class App : Application
+{
+}
