@@ -75,9 +75,10 @@ public sealed class Patcher
                 {
                     lock (sync)
                     {
+                        var share = entry.Size * filePercent / 100;
                         received += read;
-                        done     += entry.Size * filePercent / 100 - counted;
-                        counted   = entry.Size * filePercent / 100;
+                        done     += share - counted;
+                        counted   = share;
                         if (finished) filesDone++;
                         progress.Report(new PatchProgress
                         {
