@@ -213,7 +213,10 @@ public partial class MainWindow : Window
         BtnPlay.Content = Loc.T("preparing_btn");
 
         var progress = new Progress<PatchProgress>(OnProgress);
-        _result = await _patcher.RunAsync(progress, _cts.Token);
+        var ct = _cts.Token;
+        var result = await _patcher.RunAsync(progress, ct);
+        if (ct.IsCancellationRequested) return; // server changed meanwhile; a newer run owns the state
+        _result = result;
         _running = false;
 
         if (PatchPanel.Visibility != Visibility.Visible) return; // navigated away meanwhile

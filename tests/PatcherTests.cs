@@ -24,13 +24,13 @@ public class PatcherTests : IDisposable
 
     private string Local(string relPath) => Path.Combine(_game, relPath.Replace('\\', Path.DirectorySeparatorChar));
 
-    private async Task<LocalServer> ServeAsync(string crcpatch, Dictionary<string, byte[]> packed)
+    private async Task<LocalServer> ServeAsync(string crcpatch, Dictionary<string, byte[]> packed, string delete = @"old\gone.dat")
     {
         var server = await new LocalServer().StartAsync();
-        server.Files["/patch/metin2torrent.config.xml"] = Encoding.UTF8.GetBytes("""
+        server.Files["/patch/metin2torrent.config.xml"] = Encoding.UTF8.GetBytes($"""
             <config run_path="metin2client.exe" notice_url="http://news.test/">
               <foreground_patch crcpatch_url="files/crcpatch.txt" crcversion="1.0.3"/>
-              <delete_info path="old\gone.dat"/>
+              <delete_info path="{delete}"/>
             </config>
             """);
         server.Files["/patch/files/crcpatch.txt"] = Encoding.UTF8.GetBytes(crcpatch);
@@ -98,6 +98,26 @@ public class PatcherTests : IDisposable
         Assert.Contains(@"pack\item.eix", result.ErrorMessage);
         Assert.Equal(PatchPhase.Error, progress.Seen.Last().Phase);
         Assert.Equal("old item table", File.ReadAllText(Local(@"pack\item.eix")));
+    }
+
+    [Fact]
+    public async Task Patch_and_delete_paths_that_leave_the_game_folder_are_refused()
+    {
+        var data = Encoding.ASCII.GetBytes("outside");
+        await using var server = await ServeAsync(Line(data, @"..\victim.txt"), new(), @"..\keep.dat");
+        server.Files["/patch/victim.txt.lz"] = Pack(data);
+        var game = Directory.CreateDirectory(Local("client")).FullName;
+        File.Copy(Local("TorrentPatch.url.xml"), Path.Combine(game, "TorrentPatch.url.xml"));
+        File.WriteAllText(Local("keep.dat"), "keep");
+
+        var download = await new Patcher(game).RunAsync(new Recorder(), CancellationToken.None);
+        server.Files["/patch/files/crcpatch.txt"] = [];
+        var delete = await new Patcher(game).RunAsync(new Recorder(), CancellationToken.None);
+
+        Assert.False(download.Success);
+        Assert.False(File.Exists(Local("victim.txt")));
+        Assert.False(delete.Success);
+        Assert.True(File.Exists(Local("keep.dat")));
     }
 
     [Fact]

@@ -182,7 +182,13 @@ public sealed class Patcher
         Process.Start(new ProcessStartInfo(path) { WorkingDirectory = _gameDir, UseShellExecute = true })?.Dispose();
     }
 
-    /// <summary>Istemci yolu '\' ile gelir; yerel ayiriciya cevrilir.</summary>
+    /// <summary>Istemci yolu '\' ile gelir; yerel ayiriciya cevrilir ve oyun klasorunun disina cikamaz.</summary>
     private string LocalPath(string relPath)
-        => Path.Combine(_gameDir, relPath.Replace('\\', Path.DirectorySeparatorChar));
+    {
+        var full   = Path.GetFullPath(Path.Combine(_gameDir, relPath.Replace('\\', Path.DirectorySeparatorChar)));
+        var inside = Path.GetRelativePath(_gameDir, full);
+        if (inside == ".." || inside.StartsWith(".." + Path.DirectorySeparatorChar) || Path.IsPathRooted(inside))
+            throw new InvalidDataException("Yol oyun klasorunun disinda: " + relPath);
+        return full;
+    }
 }
