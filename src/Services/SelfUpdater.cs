@@ -62,7 +62,7 @@ public sealed class SelfUpdater : IDisposable
     public static TimeSpan FirstRevertCooldown { get; } = TimeSpan.FromSeconds(30);
 
     public static string DefaultManifestUrl =>
-        "https://cdn.patch-host.example/launcher/manifest-" + CurrentArchitecture + ".json";
+        UpdateBaseUrl + "manifest-" + CurrentArchitecture + ".json";
 
     public async Task<LauncherUpdateManifest?> CheckAsync(string manifestUrl, CancellationToken ct)
     {
