@@ -603,7 +603,7 @@ public partial class MainWindow : Window
     private void OnLauncherUpdateProgress(LauncherUpdateProgress p) =>
         TxtSelectHint.Text = $"Launcher guncelleniyor... %{p.Percent:0}";
 
-   private static void OpenUrl(string? url)
+    private static void OpenUrl(string? url)
     {
         if (string.IsNullOrEmpty(url)) return;
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
